@@ -21,7 +21,10 @@ public enum ConditionType
     Laceration,
     FatalBleeding,
     Paralyze,
-    Paralysis
+    Paralysis,
+    Infected,
+    Blooming,
+    Paranoid
 }
 
 public enum OtherDamageType

@@ -803,7 +803,7 @@ public class ConditionManager : MonoBehaviour
 
     public void OnDamage(OtherDamageType damageType)
     {
-        if (!IsLocal || Cfg == null || damageType != OtherDamageType.Steam)
+        if (!IsLocal || Cfg == null || damageType != OtherDamageType.Gaz)
         {
             return;
         }
