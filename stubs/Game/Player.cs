@@ -2,6 +2,7 @@
 // The patched methods do their plain work (damage lowers health and kills at 0, a kill spawns a
 // body with a scan node, the discard coroutine drops the held item) and are never inlined, so
 // that Harmony's patches see them run.
+#pragma warning disable CS0169, CS0414 // isWalking and timeSinceSwitchingSlots are read by name.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
