@@ -750,7 +750,8 @@ public class ConditionManager : MonoBehaviour
             return;
         }
 
-        switch (cause)
+        // A hit with fallDamage set counts as a fall whatever its cause.
+        switch (fall ? CauseOfDeath.Gravity : cause)
         {
             case CauseOfDeath.Gravity:
                 RollLegs(damage);
