@@ -10,23 +10,35 @@ using UnityEngine;
 
 int players = 1;
 float seconds = 5f;
+var addOns = new string[0];
 var hits = new System.Collections.Generic.List<(CauseOfDeath cause, int damage)>();
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--players") players = int.Parse(args[++i]);
+    else if (args[i] == "--addons") addOns = args[++i].Split(',');
     else if (args[i] == "--seconds") seconds = float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
     else
     {
         var parts = args[i].Split(':');
         if (parts.Length != 2 || !Enum.TryParse(parts[0], true, out CauseOfDeath cause) || !int.TryParse(parts[1], out int damage))
         {
-            Console.Error.WriteLine("usage: [--players N] [--seconds S] Cause:damage ...   (e.g. Stabbing:40 Gravity:60)");
+            Console.Error.WriteLine("usage: [--addons UsualScrap,AdvancedCompany,FrailtyMedical,CustomHUD] [--players N] [--seconds S] Cause:damage ...   (e.g. Stabbing:40 Gravity:60)");
             return 2;
         }
         hits.Add((cause, damage));
     }
 }
 
+foreach (var name in addOns)
+{
+    var addOn = typeof(UsualScrap.Plugin).Assembly.GetType(name + ".Plugin");
+    if (addOn == null)
+    {
+        Console.Error.WriteLine($"no add-on stand-in {name}: UsualScrap, AdvancedCompany, FrailtyMedical or CustomHUD");
+        return 2;
+    }
+    Chainloader.LoadPlugin(addOn);
+}
 Chainloader.LoadPlugin(typeof(Plugin));
 var round = Round.Begin(players);
 var local = GameNetworkManager.Instance.localPlayerController;

@@ -380,7 +380,7 @@ namespace Frailty {
                 looked = true;
                 try
                 {
-                    if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("Rowan.FrailtyMedical", out var info) || info.Instance == null) return;
+                    if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("Miles.FrailtyMedical", out var info) || info.Instance == null) return;
                     var api = info.Instance.GetType().Assembly.GetType("FrailtyMedical.Api");
                     onBorrowed = api?.GetMethod("OnBorrowedTime");
                     ranOut = api?.GetField("BorrowedTimeRanOut");
