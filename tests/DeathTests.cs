@@ -1,5 +1,4 @@
 using System.Linq;
-using BepInEx;
 using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
@@ -8,10 +7,6 @@ using Xunit;
 
 namespace Frailty.Tests
 {
-    /// <summary>FrailtyMedical as the mod loader lists it: with it, Laceration and Fatal Bleeding are on.</summary>
-    [BepInPlugin("Miles.FrailtyMedical", "FrailtyMedical", "0.10.0")]
-    public class MedicalAddOn : BaseUnityPlugin { }
-
     public class DeathTests
     {
         const string Cause = "Chaos.Frailty.DeathCause", Health = "Chaos.Frailty.Health";
@@ -20,7 +15,7 @@ namespace Frailty.Tests
         const string Settings = "[Fall damage]\nTier 1 Broken Leg chance = 1\n[Bleeding]\nTier 1 Laceration chance (Stabbing) = 1\n" +
             "Laceration time = 1\nFatal Bleeding time Min = 1\nFatal Bleeding time Max = 1\nFatal Bleeding damage Min = 1000\nFatal Bleeding damage Max = 1000\n";
 
-        static PlayerControllerB Start(int players = 2, int local = 1) => Game.Start(Settings, players, local, typeof(MedicalAddOn));
+        static PlayerControllerB Start(int players = 2, int local = 1) => Game.Start(Settings, players, local, typeof(FrailtyMedical.Plugin));
 
         static CustomMessagingManager Net => NetworkManager.Singleton.CustomMessagingManager;
 
