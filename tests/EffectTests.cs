@@ -40,6 +40,59 @@ namespace Frailty.Tests
             Assert.InRange(M.Get(ConditionType.Bleeding).TimeLeft, 29.9f, 30f);
         }
 
+        const string Fatal = "[Bleeding]\nFatal Bleeding time Min = 10\nFatal Bleeding time Max = 10\nFatal Bleeding damage Min = 100\nFatal Bleeding damage Max = 100\n";
+
+        [Theory]
+        [InlineData("", 100f)]
+        [InlineData("Forgiving Fatal Bleeding = true\nForgiving interval = 2\n", 5f)]
+        public void LacerationRunsOutIntoFatalBleeding(string forgiving, float damage)
+        {
+            Game.Start(Fatal + forgiving, 1, 0, typeof(FrailtyMedical.Plugin));
+            M.AddCondition(ConditionType.Laceration, 1f);
+
+            Game.Run(1.05f);
+
+            Assert.False(M.HasCondition(ConditionType.Laceration));
+            Assert.Equal(10f, M.Get(ConditionType.FatalBleeding).TimeLeft, 0);
+            Assert.Equal(damage, M.Get(ConditionType.FatalBleeding).damageLeft, 0);
+        }
+
+        [Fact]
+        public void FatalBleedingTakesItsDamageOverItsTimeThenKills()
+        {
+            var p = Game.Start(Fatal + "[Display]\nFatal Bleeding red flash = 5\n", 1, 0, typeof(FrailtyMedical.Plugin));
+            M.AddCondition(ConditionType.Laceration, 0.01f);
+            var sent = Unity.Netcode.NetworkManager.Singleton.CustomMessagingManager.Sent;
+
+            Game.Run(4f);
+            Assert.InRange(p.health, 59, 61);
+            Assert.Equal(p.health, HUDManager.Instance.shownHealth);
+            Assert.InRange(HUDManager.Instance.healthFlashes, 7, 8);
+            Assert.Contains(sent, m => m.Name == "Chaos.Frailty.Health");
+
+            Game.Run(5.2f);
+            Assert.True(p.criticallyInjured);
+            Game.Run(1f);
+            Assert.True(p.isPlayerDead);
+            Assert.Contains("Bled out.", Game.Log);
+        }
+
+        [Fact]
+        public void TreatingFatalBleedingCutsItsDamageWithItsTime()
+        {
+            var p = Game.Start(Fatal + "UsualScrap compatibility = true\nBandage seconds per use = 4\n", 1, 0, typeof(UsualScrap.Plugin));
+            M.AddCondition(ConditionType.Laceration, 0.01f);
+            Game.Run(0.02f);
+            var bandage = new GameObject("Bandages").AddComponent<UsualScrap.Behaviors.BandagesScript>();
+            bandage.playerHeldBy = p;
+            float before = M.Get(ConditionType.FatalBleeding).damageLeft;
+
+            bandage.ItemActivate(true, true);
+
+            Assert.Equal(6f, M.Get(ConditionType.FatalBleeding).TimeLeft, 1);
+            Assert.Equal(before * 0.6f, M.Get(ConditionType.FatalBleeding).damageLeft, 1);
+        }
+
         [Theory]
         [InlineData(ConditionType.BrokenLeg, 1.5f)]
         [InlineData(ConditionType.FracturedLeg, 1.2f)]
