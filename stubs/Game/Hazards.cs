@@ -73,9 +73,10 @@ public class PlayerInfection
 }
 
 /// <summary>
-/// Standing within 3 m raises the local player's immunity timer (the air filter filling); at 4
-/// the player is infected. An infection grows its meter, then the burst meter; every 20 s the
-/// fever signs meter runs out and starts over.
+/// Holds an infection per player (by client id). Standing within 3 m raises the local player's
+/// immunity timer (the air filter filling); at 4 the player is infected. An infection grows its
+/// meter (healing takes it down), then the burst meter. While the local player is infected, the
+/// fever signs meter fills over 20 s and is emptied when the signs are due.
 /// </summary>
 public class CadaverGrowthAI : EnemyAI
 {
@@ -83,7 +84,15 @@ public class CadaverGrowthAI : EnemyAI
     public AudioSource vinesInHeadAudio;
     public AudioClip[] vinesInHeadSFX;
     float localPlayerImmunityTimer;
-    float showSignsMeter = 1f;
+    float showSignsMeter;
+
+    static PlayerControllerB Local => GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+
+    void Awake()
+    {
+        playerInfections = new PlayerInfection[StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts.Length : 0];
+        for (int i = 0; i < playerInfections.Length; i++) playerInfections[i] = new PlayerInfection();
+    }
 
     void Update()
     {
@@ -94,7 +103,7 @@ public class CadaverGrowthAI : EnemyAI
     [MethodImpl(MethodImplOptions.NoInlining)]
     void InfectPlayers()
     {
-        var p = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        var p = Local;
         if (p == null || p.isPlayerDead || playerInfections == null) return;
         if (Vector3.Distance(p.transform.position, transform.position) >= 3f)
         {
@@ -116,8 +125,10 @@ public class CadaverGrowthAI : EnemyAI
             else if (info.infectionMeter < 1f) info.infectionMeter = Mathf.Min(1f, info.infectionMeter + Time.deltaTime * 0.01f);
             else info.burstMeter = Mathf.Min(1f, info.burstMeter + Time.deltaTime * 0.02f);
         }
-        showSignsMeter -= Time.deltaTime / 20f;
-        if (showSignsMeter < 0f) showSignsMeter = 1f;
+        var p = Local;
+        if (p == null || (int)p.playerClientId >= playerInfections.Length || playerInfections[p.playerClientId]?.infected != true) return;
+        showSignsMeter += Time.deltaTime / 20f;
+        if (showSignsMeter >= 1f) showSignsMeter = 0f;
     }
 
     void DisplayFeverStatusEffect(int playerId, float intensity)
