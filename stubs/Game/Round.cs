@@ -105,7 +105,7 @@ public static class Round
     /// <summary>Sets up a round of this many players, of which one is this machine's own.</summary>
     public static StartOfRound Begin(int players = 1, int local = 0)
     {
-        NetworkManager.Singleton = new NetworkManager { IsServer = local == 0, IsClient = true, IsConnectedClient = true, LocalClientId = (ulong)local };
+        NetworkManager.Singleton = new NetworkManager { IsServer = local == 0, IsConnectedClient = true, LocalClientId = (ulong)local };
         var network = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
         round.allPlayerScripts = new PlayerControllerB[players];

@@ -20,7 +20,7 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton;
 
-        public bool IsServer, IsClient, IsConnectedClient;
+        public bool IsServer, IsConnectedClient;
         public ulong LocalClientId;
         public CustomMessagingManager CustomMessagingManager;
 

@@ -25,9 +25,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        static System.Random source = new System.Random();
-
-        public static void InitState(int seed) => source = new System.Random(seed);
+        static readonly System.Random source = new System.Random();
 
         /// <summary>A number in [0, 1).</summary>
         public static float value => (float)source.NextDouble();

@@ -65,8 +65,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components) : this(name, true, components) { }
 
         internal GameObject(string name, bool inScene, params Type[] types)
@@ -186,7 +184,6 @@ namespace UnityEngine
         }
 
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public System.Collections.IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Transform Find(string path)
