@@ -21,15 +21,6 @@ namespace Frailty.Tests
         [BepInPlugin("Emil.UsualScrap", "UsualScrap", "1.0.0")]
         class UsualScrapWithoutItems : BaseUnityPlugin { }
 
-        static T Hold<T>(PlayerControllerB player) where T : GrabbableObject
-        {
-            var item = new GameObject(typeof(T).Name).AddComponent<T>();
-            item.playerHeldBy = player;
-            item.isHeld = item.heldByPlayerOnServer = true;
-            player.currentlyHeldObjectServer = item;
-            return item;
-        }
-
         static float BleedingLeft => Game.Conditions.Get(ConditionType.Bleeding).TimeLeft;
 
         [Theory]
@@ -65,7 +56,7 @@ namespace Frailty.Tests
             Game.Hit(CauseOfDeath.Stabbing, 40);
             Assert.True(Game.Conditions.HasCondition(ConditionType.Laceration));
 
-            var bandage = Hold<BandagesScript>(local);
+            var bandage = Game.Hold<BandagesScript>(local);
             bandage.ItemActivate(true, true);
 
             Assert.False(Game.Conditions.HasCondition(ConditionType.Laceration));
@@ -80,7 +71,7 @@ namespace Frailty.Tests
         {
             var local = Game.Start($"[Bleeding]\nUsualScrap compatibility = {compat}\nBandage seconds per use = 10\n", 1, 0, typeof(UsualScrap.Plugin));
             Game.Hit(CauseOfDeath.Gunshots, 20);
-            var bandage = Hold<BandagesScript>(local);
+            var bandage = Game.Hold<BandagesScript>(local);
 
             var uses = new List<int>();
             for (int i = 0; i < 3; i++)
@@ -105,7 +96,7 @@ namespace Frailty.Tests
             Game.Hit(CauseOfDeath.Gunshots, 20);
             Game.Local.health = health;
 
-            Hold<MedicalKitScript>(StartOfRound.Instance.allPlayerScripts[otherplayer ? 1 : 0]).Heal(0, otherplayer);
+            Game.Hold<MedicalKitScript>(StartOfRound.Instance.allPlayerScripts[otherplayer ? 1 : 0]).Heal(0, otherplayer);
 
             Assert.Equal(System.Math.Min(100, health + 10), Game.Local.health);
             Assert.Equal(bleedingLeft, BleedingLeft, 1);

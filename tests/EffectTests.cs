@@ -83,8 +83,7 @@ namespace Frailty.Tests
             var p = Game.Start(Fatal + "UsualScrap compatibility = true\nBandage seconds per use = 4\n", 1, 0, typeof(UsualScrap.Plugin));
             M.AddCondition(ConditionType.Laceration, 0.01f);
             Game.Run(0.02f);
-            var bandage = new GameObject("Bandages").AddComponent<UsualScrap.Behaviors.BandagesScript>();
-            bandage.playerHeldBy = p;
+            var bandage = Game.Hold<UsualScrap.Behaviors.BandagesScript>(p);
             float before = M.Get(ConditionType.FatalBleeding).damageLeft;
 
             bandage.ItemActivate(true, true);
@@ -123,15 +122,6 @@ namespace Frailty.Tests
             Assert.Equal(1f - 1.5f / p.sprintTime * 0.5f * 0.5f, p.sprintMeter, 3);
         }
 
-        static GrabbableObject Hold(PlayerControllerB p, float weight)
-        {
-            var item = new GameObject("Item").AddComponent<GrabbableObject>();
-            item.itemProperties = new Item { weight = weight };
-            item.playerHeldBy = p;
-            p.currentlyHeldObjectServer = item;
-            return item;
-        }
-
         [Theory]
         [InlineData(ConditionType.BrokenArm, 1.2f, true)]     // 21 lb over 15
         [InlineData(ConditionType.FracturedArm, 1.2f, false)] // 21 lb under 25
@@ -139,7 +129,7 @@ namespace Frailty.Tests
         public void ArmInjuryDropsItemsOverItsWeightLimit(ConditionType arm, float weight, bool dropped)
         {
             var p = Game.Start();
-            var item = Hold(p, weight);
+            var item = Game.Hold<GrabbableObject>(p, weight);
             M.AddCondition(arm, 100f);
 
             Game.Run(0.1f);
@@ -152,7 +142,7 @@ namespace Frailty.Tests
         public void ArmInjuryDoesNotDropWhileTyping()
         {
             var p = Game.Start();
-            Hold(p, 2f);
+            Game.Hold<GrabbableObject>(p, 2f);
             p.isTypingChat = true;
             M.AddCondition(ConditionType.BrokenArm, 100f);
 

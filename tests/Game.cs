@@ -69,5 +69,16 @@ namespace Frailty.Tests
             Local.DamagePlayer(damage, true, true, cause, 0, cause == CauseOfDeath.Gravity);
 
         public static void Run(float seconds) => Engine.Run(seconds);
+
+        /// <summary>An item of this kind and weight put in the player's hands.</summary>
+        public static T Hold<T>(PlayerControllerB player, float weight = 1f) where T : GrabbableObject
+        {
+            var item = new GameObject(typeof(T).Name).AddComponent<T>();
+            item.itemProperties = new Item { weight = weight };
+            item.playerHeldBy = player;
+            item.isHeld = item.heldByPlayerOnServer = true;
+            player.currentlyHeldObjectServer = item;
+            return item;
+        }
     }
 }
