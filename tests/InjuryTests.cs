@@ -14,12 +14,17 @@ namespace Frailty.Tests
         [Fact]
         public void FallBreaksALegRollingBrokenFirst()
         {
-            Game.Start("[Fall damage]\nTier 3 Broken Leg chance = 1\nTier 3 Fractured Leg chance = 1\nTier 3 Broken Leg time = 70\n");
+            Game.Start("[Fall damage]\nTier 3 Broken Leg chance = 1\nTier 3 Fractured Leg chance = 1\nTier 3 Broken Leg time = 70\nTier 1 Broken Leg chance = 1\nTier 1 Broken Leg time = 10\n[General]\nLog injury rolls = true\n");
 
             Game.Hit(CauseOfDeath.Gravity, 55);
 
             Assert.Equal(70f, Left(ConditionType.BrokenLeg), 2);
             Assert.False(M.HasCondition(ConditionType.FracturedLeg));
+
+            Game.Hit(CauseOfDeath.Gravity, 15);
+
+            Assert.Equal(80f, Left(ConditionType.BrokenLeg), 2);
+            Assert.Contains("-> Broken Leg, 80 s (had Fractured: no, had Broken: 70 s)", Game.Log);
         }
 
         [Fact]

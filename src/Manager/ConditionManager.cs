@@ -945,9 +945,9 @@ public class ConditionManager : MonoBehaviour
         if (gotBroken || broke != null)
         {
             RemoveCondition(ConditionType.FracturedLeg);
+            LogRoll($"  -> Broken Leg, {newTime:0} s (had Fractured: {(frac != null ? frac.TimeLeft.ToString("0") + " s" : "no")}, had Broken: {(broke != null ? broke.TimeLeft.ToString("0") + " s" : "no")})");
             // SetCondition overwrites the time, because newTime already includes what was left.
             SetCondition(ConditionType.BrokenLeg, newTime);
-            LogRoll($"  -> Broken Leg, {newTime:0} s (had Fractured: {(frac != null ? frac.TimeLeft.ToString("0") + " s" : "no")}, had Broken: {(broke != null ? broke.TimeLeft.ToString("0") + " s" : "no")})");
         }
         else
         {
