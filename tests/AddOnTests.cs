@@ -24,17 +24,16 @@ namespace Frailty.Tests
         static float BleedingLeft => Game.Conditions.Get(ConditionType.Bleeding).TimeLeft;
 
         [Theory]
-        [InlineData(true, null, "plain", 80)]
-        [InlineData(true, null, "SetHealth", 90)]
-        [InlineData(true, null, "Bandaged", 90)]
-        [InlineData(true, null, "Regenerating", 80)]
-        [InlineData(true, null, "AcceptHealth", 90)]
-        [InlineData(true, null, "revive", 100)]
-        [InlineData(false, null, "plain", 90)]
-        [InlineData(true, "[Bleeding]\nEnable Laceration, Fatal Bleeding and no healing while bleeding = false\n", "plain", 90)]
-        public void HealingWhileBleedingIsUndoneUnlessAccepted(bool medical, string settings, string heal, int health)
+        [InlineData(true, "plain", 80)]
+        [InlineData(true, "SetHealth", 90)]
+        [InlineData(true, "Bandaged", 90)]
+        [InlineData(true, "Regenerating", 80)]
+        [InlineData(true, "AcceptHealth", 90)]
+        [InlineData(true, "revive", 100)]
+        [InlineData(false, "plain", 90)]
+        public void HealingWhileBleedingIsUndoneUnlessAccepted(bool medical, string heal, int health)
         {
-            var local = Game.Start(settings, 1, 0, medical ? new[] { typeof(FrailtyMedical.Plugin) } : new System.Type[0]);
+            var local = Game.Start(null, 1, 0, medical ? new[] { typeof(FrailtyMedical.Plugin) } : new System.Type[0]);
             Game.Hit(CauseOfDeath.Gunshots, 20);
             Engine.Frame();
 

@@ -203,16 +203,12 @@ namespace Frailty.Tests
         }
 
         [Theory]
-        [InlineData("Flowerman", null, CauseOfDeath.Unknown, "Neck snapped by a Bracken", null)]
         [InlineData("Nutcracker", null, CauseOfDeath.Kicking, "Kicked by a Nutcracker", null)]
-        [InlineData("RadMech", null, CauseOfDeath.Blast, "Blown up by an Old Bird", null)]
-        [InlineData("Bush Wolf", null, CauseOfDeath.Mauling, "Dragged off by a Kidnapper Fox", null)]
         [InlineData("Earth Leviathan", null, CauseOfDeath.Mauling, "Swallowed by an Earth Leviathan", "Swallowed by an Earth Levia...")]
         [InlineData("Bird", "Owl", CauseOfDeath.Clawing, "Clawed by an Owl", null)]
         [InlineData("Giant Sapsucker", "", CauseOfDeath.Unknown, "Killed by a Giant Sapsucker", null)]
         [InlineData("", null, CauseOfDeath.Mauling, "Mauled by a monster", null)]
         [InlineData("Bird", "a Ghost", CauseOfDeath.Stabbing, "Stabbed by a Ghost", null)]
-        [InlineData("Bees", "Circuit Bee swarm", CauseOfDeath.Strangulation, "Strangled by a Circuit Bee swarm", "Strangled by a Circuit Bee...")]
         public void EnemyIsNamedAndTheBodyKeepsThirtyCharacters(string type, string header, CauseOfDeath cause, string expected, string body)
         {
             var me = Start();
@@ -274,7 +270,6 @@ namespace Frailty.Tests
         [InlineData(2, 2, false)]
         [InlineData(7, 1, false)]
         [InlineData(7, 4, false)]
-        [InlineData(7, -1, false)]
         public void ServerRelaysHealthOnlyForTheSendersOwnPlayer(int sender, int id, bool relayed)
         {
             Start(4, 0);

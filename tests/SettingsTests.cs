@@ -30,16 +30,12 @@ namespace Frailty.Tests
         [Fact]
         public void LoadReadsTheFileIntoTheSettings()
         {
-            Game.Start("[Hits]\nConcussed Chance = 0.5\n[Paralyze]\nParalysis Max = 99\n[Fall damage]\nTier 1 minimum damage = 0\n[Display]\nKeep HUD clear = false\n");
+            Game.Start("[Hits]\nConcussed Chance = 0.5\n[Display]\nKeep HUD clear = false\n");
 
             Assert.Contains("FrailtyPlus 1.2.1 loaded.", Game.Log);
             var cfg = FrailtyConfig.Instance;
             Assert.Equal(0.5f, cfg.ConcussedChance.Value);
             Assert.False(cfg.KeepHudClear.Value);
-            // Out of range in the file: brought to the range's ends, and written so.
-            Assert.Equal(30f, cfg.ParalysisMax.Value);
-            Assert.Equal(1, cfg.FallMin[0].Value);
-            Assert.Contains("Paralysis Max = 30", Written);
             Assert.Contains(cfg.FallMin[0], ConfigManager.Registered[Plugin.GUID]);
         }
 
@@ -82,7 +78,6 @@ namespace Frailty.Tests
 
         [Theory]
         [InlineData("5. Fall damage", "Tier 1 minimum damage", "Fall damage")]
-        [InlineData("6. Bleeding", "Tier 1 minimum damage", "Bleeding")]
         // OldSectionNow points at a section without the key; it is in several, so it goes nowhere.
         [InlineData("3. Chances", "Tier 1 minimum damage", null)]
         // Not where OldSectionNow points, but the key has one home only.

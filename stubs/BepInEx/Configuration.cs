@@ -153,7 +153,6 @@ namespace BepInEx.Configuration
             ConfigFilePath = Path.GetFullPath(configPath);
             _ownerMetadata = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public ICollection<ConfigDefinition> Keys => Entries.Keys;

@@ -8,7 +8,6 @@ using UnityEngine;
 
 public class Item : ScriptableObject
 {
-    public string itemName;
     public float weight = 1f;
 }
 

@@ -15,7 +15,7 @@ public enum CauseOfDeath
     Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipping, Scratching, Clawing,
 }
 
-public enum ScreenShakeType { Big, Small, Long, VeryStrong }
+public enum ScreenShakeType { Small }
 
 public interface IShockableWithGun
 {

@@ -1,7 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects: the network manager's flags and ids, named custom
-// messages and the buffers that carry them. There is no transport: a sent message is kept in
-// CustomMessagingManager.Sent, where the host reads it and hands it to the receiving side with
-// Receive, as the network would.
+// messages and the buffers that carry them (with Unity.Collections' Allocator). There is no
+// transport: a sent message is kept in CustomMessagingManager.Sent, where the host reads it and
+// hands it to the receiving side with Receive, as the network would.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,12 +9,12 @@ using System.Text;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public class NetworkManager
     {

@@ -20,8 +20,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Copy(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Copy(original, parent);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object

@@ -2,8 +2,8 @@
 // Input System's callback context: plain holders of the values the plug-in sets.
 namespace TMPro
 {
-    public enum TextAlignmentOptions { Center = 514, Bottom = 1026 }
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextAlignmentOptions { Bottom = 1026 }
+    public enum TextOverflowModes { Overflow }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 
