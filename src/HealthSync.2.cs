@@ -15,15 +15,16 @@ namespace Frailty
     public static class HealthSync
     {
         private const string Msg = "Chaos.Frailty.Health";
-        private static NetworkManager registeredOn;
+        private static CustomMessagingManager registeredOn;
 
         [HarmonyPatch(typeof(StartOfRound), "Start")]
         [HarmonyPostfix]
         private static void Register()
         {
             NetworkManager mgr = NetworkManager.Singleton;
-            if (mgr == null || mgr.CustomMessagingManager == null || registeredOn == mgr) return;
-            registeredOn = mgr;
+            // Once per messaging manager: a new session brings a new one, which needs the handler too.
+            if (mgr == null || mgr.CustomMessagingManager == null || registeredOn == mgr.CustomMessagingManager) return;
+            registeredOn = mgr.CustomMessagingManager;
             mgr.CustomMessagingManager.RegisterNamedMessageHandler(Msg, OnHealth);
         }
 
@@ -58,18 +59,22 @@ namespace Frailty
                 r.ReadValueSafe(out int clientId);
                 r.ReadValueSafe(out int health);
                 NetworkManager mgr = NetworkManager.Singleton;
-                // The server takes one client's word and passes it on to everyone, so all end up agreeing.
+                PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
+                if (players == null || clientId < 0 || clientId >= players.Length) return;
+                PlayerControllerB player = players[clientId];
+                // The server takes a client's word on the player it controls, and on no other, and passes
+                // it on to everyone, so all end up agreeing.
                 // A client ignores its own health when it comes back, since that is handled locally.
                 if (mgr.IsServer && sender != mgr.LocalClientId)
+                {
+                    if (player == null || player.OwnerClientId != sender) return;
                     using (FastBufferWriter w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
                     {
                         w.WriteValueSafe(ref clientId);
                         w.WriteValueSafe(ref health);
                         mgr.CustomMessagingManager.SendNamedMessageToAll(Msg, w, NetworkDelivery.Reliable);
                     }
-                PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : null;
-                if (players == null || clientId < 0 || clientId >= players.Length) return;
-                PlayerControllerB player = players[clientId];
+                }
                 if (player == null || player == GameNetworkManager.Instance.localPlayerController || player.isPlayerDead) return;
                 player.health = health;
             }

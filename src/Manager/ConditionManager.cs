@@ -1153,8 +1153,8 @@ public class ConditionManager : MonoBehaviour
         // A repeat keeps the higher tier and restarts the clock with the longer of the new and
         // remaining time.
         p.tier = Mathf.Max(p.tier, tier);
-        p.startTime = Time.realtimeSinceStartup;
         p.duration = Mathf.Max(dur, p.TimeLeft);
+        p.startTime = Time.realtimeSinceStartup;
         FrailtyApi.RaiseGained(ConditionType.Paralyze, dur);
         ShowConditionHUD(ConditionType.Paralyze);
     }
