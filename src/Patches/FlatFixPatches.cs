@@ -19,10 +19,10 @@ namespace Frailty.Patches
         [HarmonyPostfix]
         private static void Update(SteamValveHazard __instance)
         {
-            PlayerControllerB me = (UnityEngine.Object)GameNetworkManager.Instance != (UnityEngine.Object)null
+            PlayerControllerB me = GameNetworkManager.Instance != null
                 ? GameNetworkManager.Instance.localPlayerController : null;
             // Gas applies only while the valve is burst and not yet repaired.
-            if ((UnityEngine.Object)me == (UnityEngine.Object)null || !burst(__instance) || repaired(__instance) || (UnityEngine.Object)__instance.valveAudio == (UnityEngine.Object)null)
+            if (me == null || !burst(__instance) || repaired(__instance) || __instance.valveAudio == null)
                 return;
             // The range is measured from the valve's audio source, and any distance of 9 or more
             // is out of range.
@@ -31,7 +31,7 @@ namespace Frailty.Patches
             // This postfix runs on every Update, so OnDamage fires once per frame while the player
             // stays in range.
             Manager.ConditionManager cond = me.GetComponent<Manager.ConditionManager>();
-            if ((UnityEngine.Object)cond != (UnityEngine.Object)null)
+            if (cond != null)
                 cond.OnDamage(Manager.OtherDamageType.Gaz);
         }
     }
@@ -72,10 +72,10 @@ namespace Frailty.Patches
     {
         internal static MethodBase Find(string name)
         {
-            var ms = AccessTools.GetDeclaredMethods(typeof(PlayerControllerB));
+            var methods = AccessTools.GetDeclaredMethods(typeof(PlayerControllerB));
             // The suffix check also matches explicit interface implementations, whose names carry
             // an "Interface." prefix. The first match wins.
-            foreach (MethodInfo k in ms) { if (k.Name == name || k.Name.EndsWith("." + name)) return k; }
+            foreach (MethodInfo method in methods) { if (method.Name == name || method.Name.EndsWith("." + name)) return method; }
             Plugin.mls.LogWarning("Zap Gun: PlayerControllerB." + name + " not found.");
             return null;
         }
@@ -85,7 +85,7 @@ namespace Frailty.Patches
             // Other players' calls return null, so only the local player's conditions change.
             return (p != null && GameNetworkManager.Instance != null && p == GameNetworkManager.Instance.localPlayerController)
                 ? p.GetComponent<Manager.ConditionManager>()
-                : (Manager.ConditionManager)null;
+                : null;
         }
     }
 
