@@ -35,12 +35,12 @@ namespace Frailty
                 int id = (int)player.playerClientId;
                 writer.WriteValueSafe(id);
                 writer.WriteValueSafe(player.health);
-                // The server broadcasts directly, while a client sends only to client 0, the
-                // server, which relays it in OnHealth.
+                // The server broadcasts directly, while a client sends only to the server, which
+                // relays it in OnHealth.
                 if (nm.IsServer)
                     nm.CustomMessagingManager.SendNamedMessageToAll(Msg, writer, NetworkDelivery.Reliable);
                 else
-                    nm.CustomMessagingManager.SendNamedMessage(Msg, 0, writer, NetworkDelivery.Reliable);
+                    nm.CustomMessagingManager.SendNamedMessage(Msg, NetworkManager.ServerClientId, writer, NetworkDelivery.Reliable);
             }
             catch (Exception e) { Plugin.mls.LogWarning("Health sync: " + e.Message); }
         }

@@ -19,6 +19,7 @@ namespace Unity.Netcode
     public class NetworkManager
     {
         public static NetworkManager Singleton;
+        public const ulong ServerClientId = 0;
 
         public bool IsServer, IsConnectedClient;
         public ulong LocalClientId;
