@@ -159,12 +159,11 @@ namespace Frailty {
                 // then. "Bleeding" becomes "Borrowed Time, Bleeding"; an empty list becomes
                 // "Borrowed Time".
                 if (__state.borrowed && !__state.ranOut) injuries = injuries.Length > 0 ? "Borrowed Time, " + injuries : "Borrowed Time";
-                __state.injuries = injuries;
                 // Keyed by playerClientId, which LabelBody and Report use as the index into
                 // allPlayerScripts.
-                known[i] = (cause, __state.injuries ?? "");
+                known[i] = (cause, injuries);
                 LabelBody(i);
-                Send(i, cause, __state.injuries ?? "");
+                Send(i, cause, injuries);
             }
             catch (Exception e) { Plugin.mls.LogWarning($"Cause of death: {e.Message}"); }
         }
@@ -275,9 +274,9 @@ namespace Frailty {
             // throw, which the caller's catch logs.
             using var w = new FastBufferWriter(64, Allocator.Temp, 2048);
             w.WriteValueSafe(index); w.WriteValueSafe(cause); w.WriteValueSafe(injuries);
-            // Clients can only reach the server (id 0), which passes the message on in OnCause.
+            // Clients can only reach the server, which passes the message on in OnCause.
             if (net.IsServer) net.CustomMessagingManager.SendNamedMessageToAll(Msg, w, NetworkDelivery.ReliableFragmentedSequenced);
-            else net.CustomMessagingManager.SendNamedMessage(Msg, 0, w, NetworkDelivery.ReliableFragmentedSequenced);
+            else net.CustomMessagingManager.SendNamedMessage(Msg, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableFragmentedSequenced);
         }
 
         /// <summary>
@@ -345,11 +344,9 @@ namespace Frailty {
                 {
                     var p = players[i];
                     if (p == null || !p.isPlayerDead) continue;
-                    string cause;
-                    (string cause, string injuries) entry;
                     // Players with no shared entry fall back to the game's own cause and show no
                     // injuries.
-                    cause = known.TryGetValue(i, out entry) ? entry.cause : Plain(p.causeOfDeath);
+                    string cause = known.TryGetValue(i, out var entry) ? entry.cause : Plain(p.causeOfDeath);
                     string injuries = known.TryGetValue(i, out entry) ? entry.injuries : "";
                     var lines = new List<string> { "Cause of death:", "* " + cause };
                     if (!string.IsNullOrEmpty(injuries)) lines.Add("* Injuries: " + injuries);
