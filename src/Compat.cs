@@ -102,15 +102,15 @@ namespace Frailty
                     harmony.Patch(setHealth,
                         postfix: new HarmonyMethod(typeof(Compat), nameof(MedAllowed)));
                 Type buffs = fm.GetType("FrailtyMedical.Buffs", false);
-                MethodInfo bandage = buffs != null ? AccessTools.Method(buffs, "Heal") : null;
-                if (bandage != null)
-                    harmony.Patch(bandage,
+                MethodInfo buffHeal = buffs != null ? AccessTools.Method(buffs, "Heal") : null;
+                if (buffHeal != null)
+                    harmony.Patch(buffHeal,
                         postfix: new HarmonyMethod(typeof(Compat), nameof(MedBuffHeal)));
                 Plugin.mls.LogInfo("FrailtyMedical found: no healing while bleeding " +
                     (FrailtyConfig.Instance != null && FrailtyConfig.Instance.LacerationOn.Value
                         ? "is on" : "is off") +
                     " (Bandage, First Aid Kit and Epinephrine still heal)." +
-                    (setHealth == null || bandage == null
+                    (setHealth == null || buffHeal == null
                         ? " (Older hooks not found - fine for FrailtyMedical 0.10+.)" : ""));
             }
             catch (Exception ex)
@@ -137,9 +137,8 @@ namespace Frailty
 
         private static Assembly FindPluginAssembly(string guid)
         {
-            PluginInfo pi;
             // A plugin that is listed but has no live Instance counts as absent.
-            if (Chainloader.PluginInfos.TryGetValue(guid, out pi) && pi.Instance != null)
+            if (Chainloader.PluginInfos.TryGetValue(guid, out PluginInfo pi) && pi.Instance != null)
                 return pi.Instance.GetType().Assembly;
             return null;
         }
