@@ -495,7 +495,7 @@ public class ConditionManager : MonoBehaviour
 
     private void ResetEffects()
     {
-        blindnessIntensity = (concussedIntensity = 0f);
+        blindnessIntensity = concussedIntensity = 0f;
         if (weSetBleeding)
         {
             player.bleedingHeavily = player.criticallyInjured;
