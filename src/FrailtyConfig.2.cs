@@ -6,7 +6,7 @@ namespace Frailty;
 
 public class FrailtyConfig : SyncedConfig2<FrailtyConfig>
 {
-    // 6.1.1: descriptions show the percent both ways ("0.25 = 25%")
+    // Descriptions show the percent both ways ("0.25 = 25%").
     private const string Pct = " (0 to 1, e.g. 0.25 = 25%)";
 
     /// <summary>
@@ -27,7 +27,7 @@ public class FrailtyConfig : SyncedConfig2<FrailtyConfig>
     private const string Other = "9. Other";
 
     /// <summary>
-    /// 6.2.0: client side only (your own setting, not synced). Blindness (glare) and
+    /// Client side only (your own setting, not synced). Blindness (glare) and
     /// concussion (blur, red tint, dark edges) only affect the game view, so your HUD
     /// stays readable. Off = Frailty's original: the whole screen, HUD included.
     /// </summary>

@@ -185,17 +185,17 @@ public class ConditionManager : MonoBehaviour
         if (player.drunkness > 0.02f)
             drunkFactor *= Mathf.Abs(StartOfRound.Instance.drunknessSpeedEffect.Evaluate(player.drunkness) - 1.25f);
 
-        float num = 0f;
+        float delta = 0f;
         if (player.isSprinting)
-            num = -dt / (player.sprintTime / factor) * player.carryWeight * drunkFactor;
+            delta = -dt / (player.sprintTime / factor) * player.carryWeight * drunkFactor;
         else if (player.isMovementHindered > 0 && isWalking(player))
-            num = -dt / (player.sprintTime / factor) * drunkFactor * 0.5f;
+            delta = -dt / (player.sprintTime / factor) * drunkFactor * 0.5f;
         // No drain this frame, so stamina is left untouched and nothing is reported.
-        if (num >= 0f) return;
+        if (delta >= 0f) return;
 
         float before = player.sprintMeter;
-        if (Cfg.PerksReduceLegDrain.Value) num *= Compat.PerkDrainScale(player, num);
-        player.sprintMeter = Mathf.Clamp01(before + num);
+        if (Cfg.PerksReduceLegDrain.Value) delta *= Compat.PerkDrainScale(player, delta);
+        player.sprintMeter = Mathf.Clamp01(before + delta);
         Compat.ReportStaminaDelta(player.sprintMeter - before);
     }
 
@@ -433,7 +433,7 @@ public class ConditionManager : MonoBehaviour
             // The multiplier blends missing health before the hit with the hit's share of it. At
             // 100 HP before a 40 hit: (1+0)/2 + 0.4/2 = 0.7. At 50 HP before a 40 hit: 0.75 + 0.4
             // = 1.15, which clamps to 1.
-            float mult = Mathf.Clamp01((1f + (1f - Mathf.Min(preHp, 100f) / 100f)) / 2f + (float)damage / preHp / 2f);
+            float mult = Mathf.Clamp01((1f + (1f - Mathf.Min(preHp, 100f) / 100f)) / 2f + damage / preHp / 2f);
             chance *= mult;
         }
         return UnityEngine.Random.value < chance;

@@ -67,7 +67,6 @@ class HUDPatch
             {
                 holder = new GameObject("FrailtyPlus Effect Volumes") { layer = 0 };
                 holder.transform.SetParent(__instance.transform, false);
-                holder.layer = 0;
             }
             concussed = MakeVolume(holder, "Assets/custom/Frailty/volumes/concussed.asset");
             blindness = MakeVolume(holder, "Assets/custom/Frailty/volumes/blind.asset");
