@@ -346,8 +346,9 @@ namespace Frailty {
                     if (p == null || !p.isPlayerDead) continue;
                     // Players with no shared entry fall back to the game's own cause and show no
                     // injuries.
-                    string cause = known.TryGetValue(i, out var entry) ? entry.cause : Plain(p.causeOfDeath);
-                    string injuries = known.TryGetValue(i, out entry) ? entry.injuries : "";
+                    bool shared = known.TryGetValue(i, out var entry);
+                    string cause = shared ? entry.cause : Plain(p.causeOfDeath);
+                    string injuries = shared ? entry.injuries : "";
                     var lines = new List<string> { "Cause of death:", "* " + cause };
                     if (!string.IsNullOrEmpty(injuries)) lines.Add("* Injuries: " + injuries);
                     var notes = stats.allPlayerStats[i].playerNotes;
